@@ -1,0 +1,6 @@
+namespace GarsaTix.DrabetiaServer
+{
+    public class DrabetiaServerRequest
+    {
+    }
+}
