@@ -6,9 +6,6 @@ namespace GarsaTix.BridaVik
     {
         protected abstract Socket CreateSocket(string Host, int Port);
 
-        /// <summary>
-        /// Opens the upstream connection to Data.Host on Port and makes it Data's CurrentServer.
-        /// </summary>
         public SocketData Connect(ProxyData Data, int Port)
         {
             SocketData server = new SocketData();

@@ -7,8 +7,7 @@ using System.Text;
 namespace GarsaTix.BridaVik
 {
     /// <summary>
-    /// A TCP socket that reaches its host through a SOCKS5 relay (RFC 1928), logging in with a
-    /// user and password (RFC 1929). The relay is handed the host name and resolves it.
+    /// Connects through a SOCKS5 relay (RFC 1928) with a user and password (RFC 1929).
     /// </summary>
     public class SOCKS5Socket : Socket
     {

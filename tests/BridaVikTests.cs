@@ -3,15 +3,37 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace GarsaTix.BridaVik.Tests
 {
-    public class BridaVikTests
+    public class BridaVikTests : IDisposable
     {
         private const string User = "tester";
         private const string Password = "secret";
+        private int relayPort = FreePort();
+        private Process relay;
+
+        public BridaVikTests()
+        {
+            this.relay = Process.Start("microsocks", $"-i 127.0.0.1 -p {this.relayPort} -u {User} -P {Password}");
+            while (true)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", this.relayPort).Dispose();
+                    return;
+                }
+                catch (SocketException) when (!this.relay.WaitForExit(100))
+                {
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            this.relay.Kill();
+        }
 
         [Fact]
         public void DebugSocketWritesEveryByteItSent()
@@ -28,45 +50,34 @@ namespace GarsaTix.BridaVik.Tests
             string file = Path.GetTempFileName();
             socket.WriteDebug(file);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 1, 2, 3, 4, 5, 1, 2, 2, 3, 4 }, File.ReadAllBytes(file));
-            File.Delete(file);
-            listener.Stop();
         }
 
         [Fact]
         public void BridaVikPathConnectsThroughTheRelay()
         {
-            WithRelay(RelayPort =>
-            {
-                TcpListener host = new TcpListener(IPAddress.Loopback, 0);
-                host.Start();
-                ProxyData data = new ProxyData { Host = "localhost" };
-                SocketData server = new BridaVikPath(IPAddress.Loopback, RelayPort, User, Password).Connect(data, ((IPEndPoint)host.LocalEndpoint).Port);
-                Assert.Same(server, data.CurrentServer);
-                Assert.Same(data, server.Data);
-                using Socket accepted = host.AcceptSocket();
-                byte[] buffer = new byte[3];
-                server.ServerSocket.Send(new byte[] { 7, 8, 9 });
-                Assert.Equal(3, accepted.Receive(buffer));
-                Assert.Equal(new byte[] { 7, 8, 9 }, buffer);
-                accepted.Send(new byte[] { 4, 5, 6 });
-                Assert.Equal(3, server.ServerSocket.Receive(buffer));
-                Assert.Equal(new byte[] { 4, 5, 6 }, buffer);
-                server.ServerSocket.Close();
-                host.Stop();
-            });
+            TcpListener host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            ProxyData data = new ProxyData { Host = "localhost" };
+            SocketData server = new BridaVikPath(IPAddress.Loopback, this.relayPort, User, Password).Connect(data, ((IPEndPoint)host.LocalEndpoint).Port);
+            Assert.Same(server, data.CurrentServer);
+            Assert.Same(data, server.Data);
+            using Socket accepted = host.AcceptSocket();
+            byte[] buffer = new byte[3];
+            server.ServerSocket.Send(new byte[] { 7, 8, 9 });
+            accepted.Receive(buffer);
+            Assert.Equal(new byte[] { 7, 8, 9 }, buffer);
+            accepted.Send(new byte[] { 4, 5, 6 });
+            server.ServerSocket.Receive(buffer);
+            Assert.Equal(new byte[] { 4, 5, 6 }, buffer);
         }
 
         [Fact]
         public void RelayRefusalsThrowIOException()
         {
-            WithRelay(RelayPort =>
-            {
-                int closedPort = FreePort();
-                IOException refused = Assert.Throws<IOException>(() => new BridaVikPath(IPAddress.Loopback, RelayPort, User, "wrong").Connect(new ProxyData { Host = "localhost" }, closedPort));
-                Assert.Contains(User, refused.Message);
-                IOException unreachable = Assert.Throws<IOException>(() => new BridaVikPath(IPAddress.Loopback, RelayPort, User, Password).Connect(new ProxyData { Host = "localhost" }, closedPort));
-                Assert.Contains("localhost", unreachable.Message);
-            });
+            ProxyData data = new ProxyData { Host = "localhost" };
+            int closedPort = FreePort();
+            Assert.Contains(User, Assert.Throws<IOException>(() => new BridaVikPath(IPAddress.Loopback, this.relayPort, User, "wrong").Connect(data, closedPort)).Message);
+            Assert.Contains("localhost", Assert.Throws<IOException>(() => new BridaVikPath(IPAddress.Loopback, this.relayPort, User, Password).Connect(data, closedPort)).Message);
         }
 
         private static int FreePort()
@@ -76,35 +87,6 @@ namespace GarsaTix.BridaVik.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return port;
-        }
-
-        /// <summary>
-        /// Runs Test against a real microsocks relay on 127.0.0.1 that asks for User and Password.
-        /// </summary>
-        private static void WithRelay(Action<int> Test)
-        {
-            int port = FreePort();
-            using Process relay = Process.Start("microsocks", $"-i 127.0.0.1 -p {port} -u {User} -P {Password}");
-            try
-            {
-                for (int tries = 0; ; tries++)
-                {
-                    try
-                    {
-                        new TcpClient("127.0.0.1", port).Dispose();
-                        break;
-                    }
-                    catch (SocketException) when (tries < 50)
-                    {
-                        Thread.Sleep(100);
-                    }
-                }
-                Test(port);
-            }
-            finally
-            {
-                relay.Kill();
-            }
         }
     }
 }
