@@ -7,6 +7,26 @@ using Xunit;
 
 namespace GarsaTix.BridaVik.Tests
 {
+    public class DebugSocketTests
+    {
+        [Fact]
+        public void DebugSocketWritesEveryByteItSent()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using DebugSocket socket = new DebugSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Connect(listener.LocalEndpoint);
+            byte[] data = { 1, 2, 3, 4, 5 };
+            socket.Send(data);
+            socket.Send(data, SocketFlags.None);
+            socket.Send(data, 2, SocketFlags.None);
+            socket.Send(data, 1, 3, SocketFlags.None);
+            string file = Path.GetTempFileName();
+            socket.WriteDebug(file);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 1, 2, 3, 4, 5, 1, 2, 2, 3, 4 }, File.ReadAllBytes(file));
+        }
+    }
+
     public class BridaVikTests : IDisposable
     {
         private const string User = "tester";
@@ -33,23 +53,6 @@ namespace GarsaTix.BridaVik.Tests
         public void Dispose()
         {
             this.relay.Kill();
-        }
-
-        [Fact]
-        public void DebugSocketWritesEveryByteItSent()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            using DebugSocket socket = new DebugSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(listener.LocalEndpoint);
-            byte[] data = { 1, 2, 3, 4, 5 };
-            socket.Send(data);
-            socket.Send(data, SocketFlags.None);
-            socket.Send(data, 2, SocketFlags.None);
-            socket.Send(data, 1, 3, SocketFlags.None);
-            string file = Path.GetTempFileName();
-            socket.WriteDebug(file);
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 1, 2, 3, 4, 5, 1, 2, 2, 3, 4 }, File.ReadAllBytes(file));
         }
 
         [Fact]
