@@ -30,7 +30,15 @@ namespace GarsaTix.BridaVik
             // before the socket is dropped.
             S5S.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(true, 5));
             S5S.ExclusiveAddressUse = true;
-            S5S.Connect(Host, Port);
+            try
+            {
+                S5S.Connect(Host, Port);
+            }
+            catch
+            {
+                S5S.Dispose();
+                throw;
+            }
             return S5S;
         }
     }
